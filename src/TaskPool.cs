@@ -2,14 +2,6 @@ using Braritro.Shared.Extensions;
 
 namespace Braritro.Shared;
 
-public interface ITaskPool
-{
-    CancellationToken CancellationToken { get; }
-    bool IsCancellationRequested { get; }
-    bool Active { get; }
-    Task DelayAsync(int ms);
-}
-
 /// <summary>
 /// This class is convenient to execute background code and makes the code cancel and dispose all of them when disposed;
 /// </summary>

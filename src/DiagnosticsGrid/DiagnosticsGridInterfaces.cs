@@ -38,6 +38,12 @@ public interface IDiagnosticsGridCell<T> : IDiagnosticsGridCell
   public IDiagnosticsGridCell<T> Format(string format);
 }
 
+public interface IDiagnosticsGridStringCell : IDiagnosticsGridCell<string> { }
+public interface IDiagnosticsGridDoubleCell : IDiagnosticsGridCell<double?> { }
+public interface IDiagnosticsGridIntCell : IDiagnosticsGridCell<int?> { }
+public interface IDiagnosticsGridEnumCell : IDiagnosticsGridCell<Enum> { }
+public interface IDiagnosticsGridDateTimeCell : IDiagnosticsGridCell<DateTime?> { }
+
 /// <summary>
 /// Creates typed cells at row and column; optionsBuilder, when given, configures the new cell.
 /// </summary>

@@ -153,8 +153,8 @@ namespace Braritro.Shared.PropertyGrid
 
         private void Children_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
-            OnPropertyChanged(this, "HasChildren");
-            OnPropertyChanged(this, "IsComplex");
+            OnPropertyChanged("HasChildren");
+            OnPropertyChanged("IsComplex");
         }
 
         public bool HasChildren => Children.Count > 0;
