@@ -97,13 +97,13 @@ public class TreeCollection<TItem> : WhollyObservableCollection<TItem>, ITreeCol
         for (int i = 0; i < sp.Length; i++)
         {
           int value = int.Parse(sp[i], CultureInfo.InvariantCulture);
-          // An out-of-range segment skips to the next segment without descending.
           if (value >= 0 && value < tc.Count)
           {
             if (i == sp.Length - 1) { return tc[value]; }
             else if (tc[value] is TreeCollectionItem<TItem> tci) { tc = tci.Children; }
             else { break; }
           }
+          else { break; }
         }
       }
     }

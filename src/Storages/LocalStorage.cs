@@ -279,6 +279,8 @@ namespace Braritro.Shared.Storages
                             fs.Write(buffer, 0, blockSize);
                             fs.Flush();
                             lastId.Increase();
+                            if (FirstId == 0)
+                                FirstId = lastId.Get();
                             Count++;
                         }
                         Write(null, item);

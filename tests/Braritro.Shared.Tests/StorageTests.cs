@@ -37,4 +37,19 @@ public class StorageTests
         Assert.Equal(3, page.Pages);
         Assert.Equal(2, page.Page);
     }
+
+    [Fact]
+    public void LocalStorage_InsertBeyondLastIdIntoEmptyStoreReadsBackAtOnce()
+    {
+        using var folder = new TempFolder();
+        using var storage = new LocalStorage<Record>(folder.Path, 64);
+
+        storage.Insert(new Record { Id = 3, Name = "three" });
+        var added = storage.Add(new Record { Name = "four" });
+
+        Assert.Equal(4, added.Id);
+        Assert.Equal("three", storage.Read(3)?.Name);
+        Assert.Equal("four", storage.Read(4)?.Name);
+        Assert.Null(storage.Read(1));
+    }
 }
