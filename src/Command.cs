@@ -4,7 +4,7 @@ using System.Windows.Input;
 namespace Braritro.Shared;
 
 /// <summary>
-/// Command for a view to bind: runs the action on Execute while canExecute is set.
+/// Command for a view to bind: runs the action on Execute; CanExecute answers the given flag.
 /// </summary>
 public class Command : ICommand
 {
