@@ -33,6 +33,15 @@ public class TreeCollection<TItem> : WhollyObservableCollection<TItem>, ITreeCol
     SetOwningCollection(e.NewItems, this);
   }
 
+  /// <summary>
+  /// Reset supplies no OldItems, so cleared items lose their owning collection here.
+  /// </summary>
+  protected override void ClearItems()
+  {
+    SetOwningCollection(this, null);
+    base.ClearItems();
+  }
+
   private static void SetOwningCollection(IList? collection, TreeCollection<TItem>? owning_collection)
   {
     if (collection is not null)

@@ -16,7 +16,10 @@ public class TreeCollectionItem<TItem> : Bindable, ITreeCollectionItemInternal<T
 {
   [XmlIgnore] public TItem? ParentItem { get; private set; }
   [XmlIgnore] public TreeCollection<TItem>? OwningCollection { get; private set; }
-  void ITreeCollectionItemInternal<TItem>.SetOwningCollection(TreeCollection<TItem>? owning_collection) { OwningCollection = owning_collection; }
+  /// <summary>
+  /// An item that leaves its collection also leaves its parent item.
+  /// </summary>
+  void ITreeCollectionItemInternal<TItem>.SetOwningCollection(TreeCollection<TItem>? owning_collection) { OwningCollection = owning_collection; if (owning_collection is null) { ParentItem = null; } }
 
   /// <summary>
   /// Handlers attach in the constructor, so replacing Children stops change propagation for the new

@@ -29,9 +29,15 @@ public class WhollyObservableCollection<TItem> : ObservableCollection<TItem>, IW
   private void CollectionChangedHandler(object? sender, NotifyCollectionChangedEventArgs e)
   {
     // Unsubscribes removed items so they stop raising events here; Reset supplies no OldItems, so
-    // cleared items stay subscribed.
+    // ClearItems unsubscribes cleared items itself.
     RemoveItemPropertyChangedHandler(e.OldItems);
     AddItemPropertyChangedHandler(e.NewItems);
+  }
+
+  protected override void ClearItems()
+  {
+    RemoveItemPropertyChangedHandler(this);
+    base.ClearItems();
   }
 
   private void CollectionItemPropertyChanged(object? sender, PropertyChangedEventArgs e)

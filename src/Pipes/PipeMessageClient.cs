@@ -21,7 +21,7 @@ public class PipeMessageClient(string serverName, string pipeName) : MessageClie
             {
                 return false;
             }
-            catch { }
+            catch { return false; }
 
             if (IsCancellationRequired)
                 return false;

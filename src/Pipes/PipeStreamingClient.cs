@@ -19,6 +19,8 @@ namespace Braritro.Shared.Pipes
             }
             catch
             {
+                stream?.Dispose();
+                stream = null;
             }
 
         }
@@ -36,6 +38,7 @@ namespace Braritro.Shared.Pipes
 
         public void Dispose()
         {
+            stream?.Dispose();
             GC.SuppressFinalize(this);
         }
     }

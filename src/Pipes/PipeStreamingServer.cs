@@ -41,7 +41,7 @@ namespace Braritro.Shared.Pipes
                             PipeAccessRights.FullControl, AccessControlType.Allow));
                     pipeSecurity.AddAccessRule(
                         new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                            PipeAccessRights.FullControl, AccessControlType.Allow));
+                            PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                     stream = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 1,
                         PipeTransmissionMode.Byte,

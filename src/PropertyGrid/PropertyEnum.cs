@@ -79,7 +79,7 @@ public class PropertyEnum : PropertyBase
         get => _Value;
         set
         {
-            if (_Value != value)
+            if (!Equals(_Value, value))
             {
                 _Value = value;
                 OnPropertyChanged(nameof(Value));

@@ -142,6 +142,12 @@ public static class PropertyGridHelper
     }
 
 
+    /// <summary>
+    /// The objects whose rows are being built on this thread; an object met again below itself gives
+    /// no rows, so a member that refers back to its owner ends the walk.
+    /// </summary>
+    [ThreadStatic] private static HashSet<object>? building;
+
     public static TreeCollection<PropertyBase> FromObject(IPropertyGrid pg, IPropertyGridLocalizationHelper localizer, object o)
     {
         if (o is PropertyGridObjectSettingDescription d)
@@ -150,119 +156,129 @@ public static class PropertyGridHelper
         }
 
         var result = new TreeCollection<PropertyBase>();
-        if (o != null)
-            foreach (var prop in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+        building ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+        if (o != null && building.Add(o))
+        {
+            try
             {
-                string name = prop.Name;
-                int order = 0;
-                var attr = prop.GetCustomAttribute(typeof(DisplayAttribute)) as DisplayAttribute;
-                if (attr != null)
+                foreach (var prop in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    if (attr.Name != null)
-                        name = localizer.Convert(attr.Name);
+                    string name = prop.Name;
+                    int order = 0;
+                    var attr = prop.GetCustomAttribute(typeof(DisplayAttribute)) as DisplayAttribute;
+                    if (attr != null)
+                    {
+                        if (attr.Name != null)
+                            name = localizer.Convert(attr.Name);
 
-                    var spo = attr.GetOrder();
-                    if (spo != null)
-                        order = spo.Value;
-                }
+                        var spo = attr.GetOrder();
+                        if (spo != null)
+                            order = spo.Value;
+                    }
 
-                var browsable = true;
-                var brsAttr = prop.GetCustomAttribute(typeof(BrowsableAttribute)) as BrowsableAttribute;
-                if (brsAttr != null)
-                {
-                    browsable = brsAttr.Browsable;
-                }
+                    var browsable = true;
+                    var brsAttr = prop.GetCustomAttribute(typeof(BrowsableAttribute)) as BrowsableAttribute;
+                    if (brsAttr != null)
+                    {
+                        browsable = brsAttr.Browsable;
+                    }
 
-                bool hasEditor = false;
-                if (prop.GetCustomAttribute(typeof(EditorAttribute)) is EditorAttribute)
-                    hasEditor = true;
+                    bool hasEditor = false;
+                    if (prop.GetCustomAttribute(typeof(EditorAttribute)) is EditorAttribute)
+                        hasEditor = true;
 
-                if (prop.CanRead && prop.CanWrite && browsable)
-                {
-                    PropertyBase r = null;
-                    if (hasEditor)
+                    if (prop.CanRead && prop.CanWrite && browsable && prop.GetIndexParameters().Length == 0)
                     {
-                        r = new PropertyEditor(pg, name);
-                    }
-                    else if (prop.PropertyType == typeof(bool))
-                    {
-                        r = new PropertyBool(pg, name);
-                    }
-                    else if (prop.PropertyType == typeof(int))
-                    {
-                        r = new PropertyInt(pg, name);
-                    }
-                    else if (prop.PropertyType == typeof(DateTime))
-                    {
-                        r = new PropertyDate(pg, name, null);
-                    }
-                    else if (prop.PropertyType == typeof(TimeSpan))
-                    {
-                        r = new PropertyTime(pg, name, null);
-                    }
-                    else if (prop.PropertyType == typeof(double))
-                    {
-                        string format = "F5";
-                        var fa = prop.GetCustomAttribute(typeof(DisplayFormatAttribute)) as DisplayFormatAttribute;
-                        if (fa != null && !string.IsNullOrEmpty(fa.DataFormatString))
+                        PropertyBase r = null;
+                        if (hasEditor)
                         {
-                            format = fa.DataFormatString;
+                            r = new PropertyEditor(pg, name);
                         }
-                        r = new PropertyDouble(pg, name, format);
-                    }
-                    else if (prop.PropertyType == typeof(string))
-                    {
-                        r = new PropertyString(pg, name);
-
-                    }
-                    else if (prop.PropertyType.IsEnum)
-                    {
-                        r = new PropertyEnum(pg, name, prop.PropertyType, localizer);
-                    }
-                    else if (typeof(System.Collections.IList).IsAssignableFrom(prop.PropertyType))
-                    {
-                        var g = string.IsNullOrEmpty(name) ? null : new PropertyGroup(pg, name);
-                        var lst = FromList(pg, localizer, prop, o);
-                        if (lst.Count > 0)
+                        else if (prop.PropertyType == typeof(bool))
                         {
-                            for (int i = 0; i < lst.Count; i++)
+                            r = new PropertyBool(pg, name);
+                        }
+                        else if (prop.PropertyType == typeof(int))
+                        {
+                            r = new PropertyInt(pg, name);
+                        }
+                        else if (prop.PropertyType == typeof(DateTime))
+                        {
+                            r = new PropertyDate(pg, name, null);
+                        }
+                        else if (prop.PropertyType == typeof(TimeSpan))
+                        {
+                            r = new PropertyTime(pg, name, null);
+                        }
+                        else if (prop.PropertyType == typeof(double))
+                        {
+                            string format = "F5";
+                            var fa = prop.GetCustomAttribute(typeof(DisplayFormatAttribute)) as DisplayFormatAttribute;
+                            if (fa != null && !string.IsNullOrEmpty(fa.DataFormatString))
                             {
-                                if (g != null)
-                                {
-                                    g.Children.Add(lst[i]);
-                                }
-                                else
-                                {
-                                    result.Add(lst[i]);
-                                }
+                                format = fa.DataFormatString;
                             }
-                            r = g;
+                            r = new PropertyDouble(pg, name, format);
                         }
-                    }
-                    else
-                    {
-                        var g = new PropertyGroup(pg, name);
-                        var val = prop.GetValue(o);
-                        if (val != null)
+                        else if (prop.PropertyType == typeof(string))
                         {
-                            var lst = FromObject(pg, localizer, val);
+                            r = new PropertyString(pg, name);
+
+                        }
+                        else if (prop.PropertyType.IsEnum)
+                        {
+                            r = new PropertyEnum(pg, name, prop.PropertyType, localizer);
+                        }
+                        else if (typeof(System.Collections.IList).IsAssignableFrom(prop.PropertyType))
+                        {
+                            var g = string.IsNullOrEmpty(name) ? null : new PropertyGroup(pg, name);
+                            var lst = FromList(pg, localizer, prop, o);
                             if (lst.Count > 0)
                             {
                                 for (int i = 0; i < lst.Count; i++)
                                 {
-                                    g.Children.Add(lst[i]);
+                                    if (g != null)
+                                    {
+                                        g.Children.Add(lst[i]);
+                                    }
+                                    else
+                                    {
+                                        result.Add(lst[i]);
+                                    }
                                 }
                                 r = g;
                             }
                         }
-                    }
-                    if (r != null)
-                    {
-                        r.Attach(prop, order, o);
-                        result.Add(r);
+                        else
+                        {
+                            var g = new PropertyGroup(pg, name);
+                            var val = prop.GetValue(o);
+                            if (val != null)
+                            {
+                                var lst = FromObject(pg, localizer, val);
+                                if (lst.Count > 0)
+                                {
+                                    for (int i = 0; i < lst.Count; i++)
+                                    {
+                                        g.Children.Add(lst[i]);
+                                    }
+                                    r = g;
+                                }
+                            }
+                        }
+                        if (r != null)
+                        {
+                            r.Attach(prop, order, o);
+                            result.Add(r);
+                        }
                     }
                 }
             }
+            finally
+            {
+                building.Remove(o);
+            }
+        }
 
         SortByOrder(result);
 

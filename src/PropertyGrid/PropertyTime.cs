@@ -19,7 +19,8 @@ public class PropertyTime : PropertyBase
             if (_Value != value)
             {
                 _Value = value;
-                ValueAsDateTime = new DateTime(1, 1, 1, Value.Hours, Value.Minutes, Value.Seconds);
+                _ValueAsDateTime = new DateTime(1, 1, 1, Value.Hours, Value.Minutes, Value.Seconds);
+                OnPropertyChanged(nameof(ValueAsDateTime));
 
                 OnPropertyChanged(nameof(Value));
 

@@ -23,19 +23,34 @@ namespace Braritro.Shared.Serialization
         public IReadOnlyDictionary<string, PropertyGridBaseSettingDescription> Children => children;
 
         /// <summary>
+        /// The objects whose descriptions are being built on this thread, so a member that refers
+        /// back to one of them is skipped instead of described again without end.
+        /// </summary>
+        [ThreadStatic] private static HashSet<object>? building;
+
+        /// <summary>
         /// Fields are read before properties; because Add keeps the first entry, a field shadows a
-        /// property of the same name.
+        /// property of the same name. Indexers are skipped.
         /// </summary>
         public PropertyGridObjectSettingDescription(string name, string displayName, bool browsable, int order, object value) : base(name, displayName, browsable, order)
         {
             var type = value.GetType();
-            foreach (var subField in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
+            building ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+            building.Add(value);
+            try
             {
-                FillObjectSettings(this, subField.GetValue(value), subField.FieldType, subField.Name, subField);
+                foreach (var subField in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
+                {
+                    FillObjectSettings(this, subField.GetValue(value), subField.FieldType, subField.Name, subField);
+                }
+                foreach (var subProperty in type.GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(p => p.GetIndexParameters().Length == 0))
+                {
+                    FillObjectSettings(this, subProperty.GetValue(value), subProperty.PropertyType, subProperty.Name, subProperty);
+                }
             }
-            foreach (var subProperty in type.GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            finally
             {
-                FillObjectSettings(this, subProperty.GetValue(value), subProperty.PropertyType, subProperty.Name, subProperty);
+                building.Remove(value);
             }
         }
 
@@ -138,7 +153,7 @@ namespace Braritro.Shared.Serialization
 
         /// <summary>
         /// Maps one member to a typed setting item; members of unsupported types, null values,
-        /// lists, and null strings or objects produce no item.
+        /// lists, null strings or objects, and objects already being described produce no item.
         /// </summary>
         private static void FillObjectSettings(PropertyGridObjectSettingDescription result, object? value, Type type, string name, MemberInfo prop)
         {
@@ -247,7 +262,7 @@ namespace Braritro.Shared.Serialization
             }
             else if (type.IsClass && !(value is System.Collections.IList))
             {
-                if (value != null)
+                if (value != null && !building!.Contains(value))
                 {
                     result.Add(new PropertyGridObjectSettingDescription(name, displayName, browsable, order, value));
                 }

@@ -34,13 +34,13 @@ namespace Braritro.Shared.Serialization
         }
 
         /// <summary>
-        /// Null or empty arrays write nothing at all, not even a length, so the reader must know
-        /// whether a block is present.
+        /// Null or empty arrays write only a zero length, which reads back as an empty block.
         /// </summary>
         public VEncoder Add(byte[] data)
         {
             if (data == null || data.Length == 0)
             {
+                this.data.AddRange(BitConverter.GetBytes(0));
                 return this;
             }
             var l = BitConverter.GetBytes(data.Length);

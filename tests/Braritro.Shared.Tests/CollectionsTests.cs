@@ -60,6 +60,12 @@ public class CollectionsTests
         tree[1].Children.Remove(b0);
         Assert.Null(b0.ParentItem);
         Assert.Null(b0.OwningCollection);
+
+        var b1 = new Node("b1");
+        tree[1].Children.Add(b1);
+        tree[1].Children.Clear();
+        Assert.Null(b1.ParentItem);
+        Assert.Null(b1.OwningCollection);
     }
 
     [Fact]
@@ -85,6 +91,10 @@ public class CollectionsTests
         a.Name = "a2";
         collection.Remove(a);
         a.Name = "a3";
+        var b = new Node("b");
+        collection.Add(b);
+        collection.Clear();
+        b.Name = "b2";
 
         Assert.Equal(new (object?, string?)[] { (a, "Name") }, changes);
     }

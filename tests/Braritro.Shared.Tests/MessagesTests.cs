@@ -14,7 +14,7 @@ public class MessagesTests
     public void VEncoder_BuildsMessageThatVDecoderReadsBack()
     {
         var message = new VEncoder()
-            .Add("héllo").Add((string)null!).Add(new byte[] { 1, 2, 3 }).Add(-7).Add(7u)
+            .Add("héllo").Add((string)null!).Add(new byte[] { 1, 2, 3 }).Add(Array.Empty<byte>()).Add(-7).Add(7u)
             .Add(-8L).Add(8ul).Add(2.5).Add((byte)9)
             .ToArray();
 
@@ -22,6 +22,7 @@ public class MessagesTests
         Assert.Equal("héllo", decoder.ReadString());
         Assert.Equal("", decoder.ReadString());
         Assert.Equal(new byte[] { 1, 2, 3 }, decoder.ReadData());
+        Assert.Empty(decoder.ReadData());
         Assert.Equal(-7, decoder.ReadInt());
         Assert.Equal(7u, decoder.ReadUInt());
         Assert.Equal(-8L, decoder.ReadInt64());
@@ -77,7 +78,7 @@ public class MessagesTests
         var received = new System.Collections.Concurrent.BlockingCollection<string>();
         using var server = new PipeStreamingServer(name, 16, (buffer, offset, length) =>
             received.Add(Encoding.UTF8.GetString(buffer, offset, length)));
-        using var client = new PipeStreamingClient(name, 16);
+        var client = new PipeStreamingClient(name, 16);
 
         var data = Encoding.UTF8.GetBytes("xxhelloworld");
         client.Send(data, 2, 5);
@@ -86,6 +87,11 @@ public class MessagesTests
         Assert.True(received.TryTake(out var first, 10000));
         Assert.True(received.TryTake(out var second, 10000));
         Assert.Equal(("hello", "world"), (first, second));
+
+        client.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => client.Send(data, 2, 5));
+        using var unconnected = new PipeStreamingClient(PipeName(), 16);
+        unconnected.Send(data, 2, 5);
     }
 
     private class Loop : AsyncOperation
@@ -120,6 +126,7 @@ public class MessagesTests
     public class Nested
     {
         public int Depth { get; set; } = 1;
+        public Settings? Owner { get; set; }
     }
 
     public class Settings
@@ -134,6 +141,7 @@ public class MessagesTests
         [Browsable(false)] public Nested Nested { get; set; } = new Nested();
         public string Field = "f";
         public List<int> Ignored { get; set; } = new();
+        public Dictionary<string, int> Map { get; set; } = new() { ["a"] = 1 };
     }
 
     [Fact]
@@ -141,6 +149,7 @@ public class MessagesTests
     {
         var source = new Settings { Enabled = false, Count = 9, Ratio = 2.5, Title = "x", Day = new DateTime(2023, 12, 31), Time = new TimeSpan(23, 59, 58), Mode = Mode.Slow, Field = "g" };
         source.Nested.Depth = 4;
+        source.Nested.Owner = source;
 
         var xml = PropertyGridObjectSettingDescription.Create(source).Serialize();
         var description = PropertyGridObjectSettingDescription.Deserialize(xml)!;

@@ -63,6 +63,7 @@ public class PropertyGridTests
         private double ratio = 0.5;
         public string Title { get; set; } = "";
         public double Ratio { get => ratio; set { ratio = value; OnPropertyChanged(); } }
+        public Target? Owner { get; set; }
     }
 
     public class Target : Bindable
@@ -79,6 +80,9 @@ public class PropertyGridTests
         public int ReadOnly => 1;
         [Display(Order = 3)] public Part Inner { get; set; } = new Part();
         [Display(Order = 4)] [DisplayFormat(DataFormatString = "Title")] public List<Part> Parts { get; set; } = new() { new Part { Title = "loc_First" }, new Part { Title = "" } };
+        public Dictionary<string, int> Map { get; set; } = new() { ["a"] = 1 };
+
+        public void Raise(string name) => OnPropertyChanged(name);
 
         public bool FlagVisibility() => Count > 0;
         public bool TextEnabled() => Count > 5;
@@ -94,6 +98,7 @@ public class PropertyGridTests
     {
         var grid = new FakePropertyGrid();
         var target = new Target();
+        target.Inner.Owner = target;
         var rows = PropertyGridHelper.FromObject(grid, Localizer, target);
 
         Assert.Equal(new[] { "Flag", "Text", "Day", "Time", "Mode", "Count", "Ratio", "Inner", "Parts" }, rows.Select(r => r.PropertyName));
@@ -130,6 +135,14 @@ public class PropertyGridTests
         Row<PropertyTime>(rows, "Time").ValueAsDateTime = new DateTime(1, 1, 1, 4, 5, 6);
         Row<PropertyEnum>(rows, "Mode").Value = Mode.Slow;
         Assert.Equal((false, "new", new TimeSpan(4, 5, 6), Mode.Slow), (target.Flag, target.Text, target.Time, target.Mode));
+
+        var time = Row<PropertyTime>(rows, "Time");
+        time.Value = new TimeSpan(1, 4, 5, 6, 500);
+        Assert.Equal((new TimeSpan(1, 4, 5, 6, 500), new TimeSpan(1, 4, 5, 6, 500)), (time.Value, target.Time));
+        var modeChanges = 0;
+        Row<PropertyEnum>(rows, "Mode").PropertyChanged += (_, _) => modeChanges++;
+        target.Raise(nameof(Target.Mode));
+        Assert.Equal(0, modeChanges);
 
         target.Count = 8;
         Assert.Equal(8, Row<PropertyInt>(rows, "Count").Value);
