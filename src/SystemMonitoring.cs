@@ -61,6 +61,9 @@ public class SystemMonitoring : IDisposable
         // On Unix CPUUsage is this process's own processor time over the interval, spread across
         // all cores. Example: 3000 ms of CPU in 3000 ms on 4 cores gives 25%.
         var startCpuUsage = isUnix ? GetUnixProcessorTimeSnapshot() : 0.0;
+        // The constructor has just sampled, so the first sample here waits a period; a sample over
+        // almost no time would divide coarse processor-time ticks by nearly zero.
+        await pool.DelayAsync(periodMs).ConfigureAwait(false);
         while (pool.Active)
         {
             var endCpuUsage = isUnix ? GetUnixProcessorTimeSnapshot() : 0.0;
@@ -88,7 +91,7 @@ public class SystemMonitoring : IDisposable
             // The interval restarts after disk and memory are read, so the time those queries take
             // is not counted in the next CPU sample.
             startTime = DateTime.UtcNow;
-            startCpuUsage = endCpuUsage;
+            startCpuUsage = isUnix ? GetUnixProcessorTimeSnapshot() : 0.0;
 
             // Raised on the pool thread, not the caller's thread, once per sample after all three
             // values are updated.

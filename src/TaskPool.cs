@@ -44,7 +44,7 @@ public class TaskPool : ITaskPool, IDisposable
         // Each run gets its own event, which is set even when the handler throws, so WaitAll
         // cannot hang on a failed handler.
         var awaiter = new ManualResetEvent(false);
-        awaiters.Add(awaiter);
+        lock (awaiters) awaiters.Add(awaiter);
 
         _ = Task.Run(async () =>
         {
@@ -69,7 +69,8 @@ public class TaskPool : ITaskPool, IDisposable
 
         if (awaiters.Count > 0)
         {
-            var events = awaiters.ToArray();
+            ManualResetEvent[] events;
+            lock (awaiters) events = awaiters.ToArray();
             WaitHandle.WaitAll(events!);
         }
     }
@@ -81,10 +82,11 @@ public class TaskPool : ITaskPool, IDisposable
         WaitAll();
         cancellationTokenSource.Dispose();
 
-        foreach (var item in awaiters)
-        {
-            item.Dispose();
-        }
+        lock (awaiters)
+            foreach (var item in awaiters)
+            {
+                item.Dispose();
+            }
 
         GC.SuppressFinalize(this);
     }

@@ -3,7 +3,8 @@ using System.Threading;
 
 namespace Braritro.Shared.Concurrent;
 /// <summary>
-/// Value guarded by a reader-writer lock; all members swallow lock exceptions.
+/// Value guarded by a reader-writer lock; all members swallow lock exceptions, and Change swallows
+/// a delegate's exception after releasing the lock.
 /// </summary>
 public class ConcurrentVariable<T> : IDisposable
 {
@@ -33,7 +34,7 @@ public class ConcurrentVariable<T> : IDisposable
       if (condition(value)) { locker.EnterWriteLock(); this.value = newValue; locker.ExitWriteLock(); result = true; }
       locker.ExitUpgradeableReadLock();
     }
-    catch { }
+    catch { if (locker.IsUpgradeableReadLockHeld) locker.ExitUpgradeableReadLock(); }
     return result;
   }
   /// <summary>
@@ -42,7 +43,7 @@ public class ConcurrentVariable<T> : IDisposable
   public T Change(Func<T, T> transform)
   {
     T value;
-    try { locker.EnterWriteLock(); this.value = value = transform(this.value); locker.ExitWriteLock(); } catch { value = this.value; }
+    try { locker.EnterWriteLock(); this.value = value = transform(this.value); locker.ExitWriteLock(); } catch { value = this.value; if (locker.IsWriteLockHeld) locker.ExitWriteLock(); }
     return value;
   }
 

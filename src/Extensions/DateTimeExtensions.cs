@@ -8,13 +8,18 @@ namespace Braritro.Shared.Extensions
 
         public static long ConvertToUnixMilliseconds(this DateTime dateTime)
         {
-            return (long)Math.Round((dateTime - _epoch).TotalMilliseconds);
+            return (long)Math.Round((ToUtc(dateTime) - _epoch).TotalMilliseconds);
         }
 
         public static long ConvertToUnixSeconds(this DateTime dateTime)
         {
-            return (long)Math.Round((dateTime - _epoch).TotalSeconds);
+            return (long)Math.Round((ToUtc(dateTime) - _epoch).TotalSeconds);
         }
+
+        /// <summary>
+        /// A local time is converted; a UTC or unspecified time is taken as UTC.
+        /// </summary>
+        static DateTime ToUtc(DateTime dateTime) => dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime;
 
         public static TimeSpan? ConvertSpan(this string? span)
         {

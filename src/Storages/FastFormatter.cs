@@ -88,13 +88,13 @@ namespace Braritro.Shared.Storages
                         else if (arrayElementType.IsClass && arrayElementType != typeof(string))
                         {
                             arrayFieldType = FieldType.Class;
-                            formatter = new FastFormatter(arrayElementType);
+                            formatter = building!.GetValueOrDefault(arrayElementType) ?? new FastFormatter(arrayElementType);
                         }
                     }
                 }
                 else if (propertyInfo.PropertyType.IsClass && propertyInfo.PropertyType != typeof(string))
                 {
-                    formatter = new FastFormatter(propertyInfo.PropertyType);
+                    formatter = building!.GetValueOrDefault(propertyInfo.PropertyType) ?? new FastFormatter(propertyInfo.PropertyType);
                 }
             }
 
@@ -130,10 +130,10 @@ namespace Braritro.Shared.Storages
                 // is only known afterwards and the buffer may be replaced meanwhile.
                 if (formatter != null && !arrayFieldType.HasValue)
                 {
+                    // Room for the five header bytes is made first, because a nested formatter with
+                    // no marked properties writes nothing and so never grows the buffer.
+                    CheckAvailableSpace(ref buffer, offset, 5);
                     var locOffset = offset;
-                    // Five bytes are skipped without a space check; a nested formatter with no
-                    // marked properties writes nothing, so the back-filled header can land past
-                    // the buffer end.
                     offset += 5;
                     var len = formatter.Write(obj, ref buffer, ref offset);
                     buffer[locOffset] = (byte)FieldType.Class;
@@ -585,6 +585,8 @@ namespace Braritro.Shared.Storages
         public FastFormatter(Type type)
         {
             this.type = type;
+            building ??= [];
+            building[type] = this;
 
             // A duplicate FastIndex overwrites the earlier property, so only the last one found is
             // serialized.
@@ -596,6 +598,7 @@ namespace Braritro.Shared.Storages
                     properties[att.FastIndex] = new PropertyWrapper(att.FastIndex, pInfo);
                 }
             }
+            building.Remove(type);
         }
 
         #endregion
@@ -679,6 +682,12 @@ namespace Braritro.Shared.Storages
 
         private readonly Type type;
         private readonly Dictionary<int, PropertyWrapper> properties = [];
+
+        /// <summary>
+        /// The formatters being constructed on this thread by type, so a member of a type that holds
+        /// itself, such as a tree node, shares its owner's formatter instead of building one more.
+        /// </summary>
+        [ThreadStatic] private static Dictionary<Type, FastFormatter>? building;
 
         #endregion
     }

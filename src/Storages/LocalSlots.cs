@@ -127,18 +127,23 @@ namespace Braritro.Shared.Storages
         public void Update(long id, System.Func<T, T> updater) // careful about remove!
         {
             locker.EnterWriteLock();
-
-            if (idToSlot.TryGetValue(id, out var slot))
+            try
             {
-                // A null from the updater counts as removal, so the slot is freed.
-                if (slot.Update(updater) == null)
+                if (idToSlot.TryGetValue(id, out var slot))
                 {
-                    idToSlot.Remove(id);
-                    freeSlots.Enqueue(slot);
+                    // A null from the updater counts as removal, so the slot is freed.
+                    if (slot.Update(updater) == null)
+                    {
+                        idToSlot.Remove(id);
+                        freeSlots.Enqueue(slot);
+                    }
                 }
+                readAllCached = null;
             }
-            readAllCached = null;
-            locker.ExitWriteLock();
+            finally
+            {
+                locker.ExitWriteLock();
+            }
         }
 
         public IReadOnlyDictionary<long, TOut> ReadAll()

@@ -17,7 +17,7 @@ namespace Braritro.Shared.Storages
         private readonly StorageData data;
         /// <summary>
         /// A single reader-writer lock guards every call, because StorageData shares one stream
-        /// position and one buffer between all operations.
+        /// position and one buffer between all operations; reads that seek take it for writing too.
         /// </summary>
         private readonly ReaderWriterLockSlim locker = new ReaderWriterLockSlim();
 
@@ -41,29 +41,37 @@ namespace Braritro.Shared.Storages
 
         public T Read(long id)
         {
-            locker.EnterReadLock();
+            locker.EnterWriteLock();
             var result = data.Read(id);
-            locker.ExitReadLock();
+            locker.ExitWriteLock();
 
             return result;
         }
 
         public List<T> Read(Func<T, bool> predicate)
         {
-            locker.EnterReadLock();
-            var result = data.Read(predicate);
-            locker.ExitReadLock();
-
-            return result;
+            locker.EnterWriteLock();
+            try
+            {
+                return data.Read(predicate);
+            }
+            finally
+            {
+                locker.ExitWriteLock();
+            }
         }
 
         public Response<T> ReadPage(long page, long pageSize, Func<T, bool> predicate)
         {
-            locker.EnterReadLock();
-            var result = data.ReadPage(page, pageSize, predicate);
-            locker.ExitReadLock();
-
-            return result;
+            locker.EnterWriteLock();
+            try
+            {
+                return data.ReadPage(page, pageSize, predicate);
+            }
+            finally
+            {
+                locker.ExitWriteLock();
+            }
         }
 
         public bool Update(long id, T item)
@@ -80,15 +88,27 @@ namespace Braritro.Shared.Storages
         public void Insert(T item)
         {
             locker.EnterWriteLock();
-            data.Insert(item);
-            locker.ExitWriteLock();
+            try
+            {
+                data.Insert(item);
+            }
+            finally
+            {
+                locker.ExitWriteLock();
+            }
         }
 
         public void RemoveUntil(Func<T, bool> predicate)
         {
             locker.EnterWriteLock();
-            data.RemoveUntil(predicate);
-            locker.ExitWriteLock();
+            try
+            {
+                data.RemoveUntil(predicate);
+            }
+            finally
+            {
+                locker.ExitWriteLock();
+            }
         }
 
         public long GetDbSize()

@@ -39,6 +39,18 @@ public class Everything
     public string? NotMarked { get; set; }
 }
 
+public class Unmarked
+{
+    public int Skipped { get; set; }
+}
+
+public class TreeNode
+{
+    [FastIndex(0)] public Unmarked? Empty { get; set; }
+    [FastIndex(1)] public TreeNode? Next { get; set; }
+    [FastIndex(2)] public TreeNode?[]? Children { get; set; }
+}
+
 public class Smaller
 {
     [FastIndex(1)] public int Int { get; set; }
@@ -72,6 +84,16 @@ public class StorageTests
         Assert.Equal(5, page.TotalItems);
         Assert.Equal(3, page.Pages);
         Assert.Equal(2, page.Page);
+
+        Assert.Throws<InvalidOperationException>(() => storage.ReadPage(1, 2, _ => throw new InvalidOperationException()));
+        Assert.Equal(6, storage.Add(new Record { Name = "r6" }).Id);
+        using var start = new Barrier(2);
+        var readers = Enumerable.Range(1, 2).Select(id => Task.Run(() =>
+        {
+            start.SignalAndWait();
+            return Enumerable.Range(0, 2000).All(_ => storage.Read(id)?.Name == $"r{id}");
+        })).ToArray();
+        Assert.All(readers, reader => Assert.True(reader.Result));
     }
 
     [Fact]
@@ -152,6 +174,8 @@ public class StorageTests
             Assert.Equal(3, slots.Add(new Record { Name = "c" })!.Id);
             slots.Update(2, r => new Record { Id = r.Id, Name = r.Name + "!" });
             slots.Update(3, new Record { Id = 3, Name = "c2" });
+            Assert.Equal("b!", slots.Read(2)?.Name);
+            Assert.Throws<InvalidOperationException>(() => slots.Update(2, _ => throw new InvalidOperationException()));
             Assert.Equal("b!", slots.Read(2)?.Name);
         }
 
@@ -256,6 +280,12 @@ public class StorageTests
         Assert.Null(back.NotMarked);
 
         Assert.Equal(-5, RoundTrip<Smaller>(value).Int);
+
+        var tree = RoundTrip<TreeNode>(new TreeNode { Empty = new Unmarked(), Next = new TreeNode(), Children = new[] { null, new TreeNode { Empty = new Unmarked() } } });
+        Assert.NotNull(tree.Empty);
+        Assert.Null(tree.Next!.Next);
+        Assert.NotNull(tree.Children![1]!.Empty);
+        Assert.Null(tree.Children[0]);
     }
 
     [Fact]

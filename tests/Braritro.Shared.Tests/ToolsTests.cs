@@ -13,6 +13,7 @@ public class ToolsTests
         var time = new DateTime(2024, 1, 2, 3, 4, 5, 600, DateTimeKind.Utc);
         Assert.Equal(1704164645600, time.ConvertToUnixMilliseconds());
         Assert.Equal(1704164646, time.ConvertToUnixSeconds());
+        Assert.Equal(1704164645600, time.ToLocalTime().ConvertToUnixMilliseconds());
 
         Assert.Equal(new TimeSpan(1, 2, 3), "01:02:03".ConvertSpan());
         Assert.Equal(new TimeSpan(10, 0, 0), "10:00".ConvertSpan());
@@ -132,5 +133,10 @@ public class ToolsTests
         Assert.True(variable.Change(v => v == 1, 10));
         Assert.Equal(15, variable.Change(v => v + 5));
         Assert.Equal(15, variable.Value);
+
+        Assert.False(variable.Change(_ => throw new InvalidOperationException(), 20));
+        Assert.Equal(15, variable.Change(_ => throw new InvalidOperationException()));
+        Assert.True(Task.Run(() => variable.Value = 30).Wait(5000));
+        Assert.Equal(30, variable.Value);
     }
 }
