@@ -17,11 +17,10 @@ public class PipeMessageClient(string serverName, string pipeName) : MessageClie
             {
                 pipeClient.Connect(500);
             }
-            catch (TimeoutException)
+            catch
             {
                 return false;
             }
-            catch { return false; }
 
             if (IsCancellationRequired)
                 return false;
