@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace Braritro.Shared.Pipes.Details
 {
-    public abstract class MessageClient : YummyTask
+    public abstract class MessageClient : ThreadTask
     {
         public byte[]? Response { get; private set; }
         private byte[]? request;

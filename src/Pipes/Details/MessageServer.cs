@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace Braritro.Shared.Pipes.Details
 {
-    public abstract class MessageServer : YummyTask
+    public abstract class MessageServer : ThreadTask
     {
         public delegate void RequestHandler(MessageServer source, object param, byte[] request, List<byte> response);
 

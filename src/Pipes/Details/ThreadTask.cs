@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace Braritro.Shared.Pipes.Details
 {
-    public abstract class YummyTask
+    public abstract class ThreadTask
     {
         protected ManualResetEvent stopped = new ManualResetEvent(true);
         protected ManualResetEvent cancellationRequired = new ManualResetEvent(false);
