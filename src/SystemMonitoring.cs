@@ -68,17 +68,17 @@ public class SystemMonitoring : IDisposable
         {
             var endCpuUsage = isUnix ? GetUnixProcessorTimeSnapshot() : 0.0;
             var cpuUsedMs = isUnix ? endCpuUsage - startCpuUsage : 0.0;
-            var timeMiliseconds = (DateTime.UtcNow - startTime).TotalMilliseconds;
+            var timeMilliseconds = (DateTime.UtcNow - startTime).TotalMilliseconds;
             
-            // On Windows timeMiliseconds is also positive, but isUnix is false, so the else branch
+            // On Windows timeMilliseconds is also positive, but isUnix is false, so the else branch
             // queries wmic instead.
-            if (timeMiliseconds > 0 && isUnix)
+            if (timeMilliseconds > 0 && isUnix)
             {
                 var cpuCores = Environment.ProcessorCount;
                 // Guards the division so a zero core count leaves the previous CPUUsage in place.
                 if (cpuCores > 0)
                 {
-                    var cpuUsageTotal = cpuUsedMs / (cpuCores * timeMiliseconds);
+                    var cpuUsageTotal = cpuUsedMs / (cpuCores * timeMilliseconds);
                     CPUUsage = 100.0 * cpuUsageTotal;
                 }
             }

@@ -61,11 +61,11 @@ public class PipeMessageServer : MessageServer
                     continue;
                 }
 
-                var responce = new List<byte>();
+                var response = new List<byte>();
                 if (handler != null)
-                    handler.Invoke(this, handlerParam, len, responce);
+                    handler.Invoke(this, handlerParam, len, response);
 
-                len = responce.ToArray();
+                len = response.ToArray();
 
                 ar = pipeServer.BeginWrite(BitConverter.GetBytes(len.Length), 0, sizeof(int), null, pipeServer);
                 if (!WaitComplete(ar))

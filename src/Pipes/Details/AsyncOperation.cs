@@ -6,11 +6,11 @@ namespace Braritro.Shared.Pipes.Details
     public class AsyncOperation : IAsyncOperation
     {
         private readonly ManualResetEvent threadStopped = new ManualResetEvent(true);
-        private readonly ManualResetEvent cancellationReqired = new ManualResetEvent(false);
+        private readonly ManualResetEvent cancellationRequired = new ManualResetEvent(false);
 
         protected bool IsCancellationRequired
         {
-            get { return cancellationReqired.WaitOne(0); }
+            get { return cancellationRequired.WaitOne(0); }
         }
 
         public AsyncOperation()
@@ -77,7 +77,7 @@ namespace Braritro.Shared.Pipes.Details
 
         public void Stop()
         {
-            cancellationReqired.Set();
+            cancellationRequired.Set();
 
             Wait();
 
@@ -87,7 +87,7 @@ namespace Braritro.Shared.Pipes.Details
         {
             if (IsCompleted)
             {
-                cancellationReqired.Reset();
+                cancellationRequired.Reset();
                 threadStopped.Reset();
 
 
