@@ -54,8 +54,8 @@ public class PipeMessageServer : MessageServer
                 pipeServer.EndRead(ar);
 
 
-                len = ReadBody(pipeServer, BitConverter.ToInt32(len, 0));
-                if (len == null)
+                var request = ReadBody(pipeServer, BitConverter.ToInt32(len, 0));
+                if (request == null)
                 {
                     pipeServer.Disconnect();
                     continue;
@@ -63,11 +63,11 @@ public class PipeMessageServer : MessageServer
 
                 var response = new List<byte>();
                 if (handler != null)
-                    handler.Invoke(this, handlerParam, len, response);
+                    handler.Invoke(this, handlerParam, request, response);
 
-                len = response.ToArray();
+                var responseBytes = response.ToArray();
 
-                ar = pipeServer.BeginWrite(BitConverter.GetBytes(len.Length), 0, sizeof(int), null, pipeServer);
+                ar = pipeServer.BeginWrite(BitConverter.GetBytes(responseBytes.Length), 0, sizeof(int), null, pipeServer);
                 if (!WaitComplete(ar))
                 {
                     pipeServer.Disconnect();
@@ -75,7 +75,7 @@ public class PipeMessageServer : MessageServer
                 }
                 pipeServer.EndWrite(ar);
 
-                ar = pipeServer.BeginWrite(len, 0, len.Length, null, pipeServer);
+                ar = pipeServer.BeginWrite(responseBytes, 0, responseBytes.Length, null, pipeServer);
                 if (!WaitComplete(ar))
                 {
                     pipeServer.Disconnect();
