@@ -227,7 +227,7 @@ public class SystemMonitoring : IDisposable
     {
         string? results = null;
 
-        var ramUsageInfo = new ProcessStartInfo("free -m")
+        var ramUsageInfo = new ProcessStartInfo
         {
             FileName = "/bin/bash",
             Arguments = "-c \"free -m\"",

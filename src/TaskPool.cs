@@ -31,8 +31,7 @@ public class TaskPool : ITaskPool, IDisposable
     async Task ITaskPool.DelayAsync(int ms)
     {
         // Delay ends early when the pool is cancelled, so Dispose does not wait out a full period.
-        var _ = cancellationToken.DelayAsync(ms).ConfigureAwait(false);
-        await _;
+        await cancellationToken.DelayAsync(ms).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace Braritro.Shared.DiagnosticsGrid
         public byte R { get; set; }
         public byte G { get; set; }
         public byte B { get; set; }
-        public static DiagnosticsGridColor Black { get; } = new((byte)0, (byte)0, (byte)0);
+        public static DiagnosticsGridColor Black { get; } = new(0, 0, 0);
 
         public DiagnosticsGridColor()
         {

@@ -19,8 +19,7 @@ public class PropertyDouble : PropertyBase
             Digits = format.Length - 2;
         try
         {
-            string f = format;
-            Digits = int.Parse(f[1..]);
+            Digits = int.Parse(format[1..]);
         }
         catch { }
     }

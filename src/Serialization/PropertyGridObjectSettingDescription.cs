@@ -389,7 +389,7 @@ namespace Braritro.Shared.Serialization
         private void FillField(FieldInfo? field, PropertyInfo? property, object? res)
         {
             string name = field?.Name ?? property?.Name ?? string.Empty;
-            Type? type = field?.FieldType ?? property?.PropertyType ?? null;
+            Type? type = field?.FieldType ?? property?.PropertyType;
             if (children.TryGetValue(name, out var child))
             {
                 try
