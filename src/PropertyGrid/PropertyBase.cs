@@ -5,7 +5,7 @@ namespace Braritro.Shared.PropertyGrid
     using System.ComponentModel;
     using System.Linq.Expressions;
     using System.Reflection;
-    using global::Braritro.Shared.Collections;
+    using Braritro.Shared.Collections;
 
     /// <summary>
     /// Grid row bound to one property of a source object, with optional companion methods named
@@ -111,7 +111,7 @@ namespace Braritro.Shared.PropertyGrid
             }
         }
 
-        public bool IsGroup => this is global::Braritro.Shared.PropertyGrid.PropertyGroup;
+        public bool IsGroup => this is PropertyGroup;
 
         /// <summary>
         /// A visibility method that throws leaves the current state; a null result hides the row.
@@ -128,7 +128,7 @@ namespace Braritro.Shared.PropertyGrid
                 {
                 }
             }
-            bool iE = true;
+            bool isEnabled = true;
             // Groups are always enabled; other rows are disabled when the grid forces it.
             if (this.GetType() != typeof(PropertyGroup))
             {
@@ -136,7 +136,7 @@ namespace Braritro.Shared.PropertyGrid
                 {
                     try
                     {
-                        iE = ((bool?)enabledMethod.Invoke(propertyObject, Array.Empty<object>())) ?? false;
+                        isEnabled = ((bool?)enabledMethod.Invoke(propertyObject, Array.Empty<object>())) ?? false;
                     }
                     catch
                     {
@@ -144,11 +144,11 @@ namespace Braritro.Shared.PropertyGrid
                 }
                 if (propertyGrid.ForceDisabled)
                 {
-                    iE = false;
+                    isEnabled = false;
                 }
             }
 
-            IsEnabled = iE;
+            IsEnabled = isEnabled;
         }
 
         private void Children_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
