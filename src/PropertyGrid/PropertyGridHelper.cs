@@ -171,9 +171,9 @@ public static class PropertyGridHelper
                         if (attr.Name != null)
                             name = localizer.Convert(attr.Name);
 
-                        var spo = attr.GetOrder();
-                        if (spo != null)
-                            order = spo.Value;
+                        var displayOrder = attr.GetOrder();
+                        if (displayOrder != null)
+                            order = displayOrder.Value;
                     }
 
                     var browsable = true;
@@ -295,26 +295,26 @@ public static class PropertyGridHelper
     private static TreeCollection<PropertyBase> FromList(IPropertyGrid pg, IPropertyGridLocalizationHelper localizer, PropertyInfo prop, object o)
     {
         var result = new TreeCollection<PropertyBase>();
-        var l = prop.GetValue(o) as System.Collections.IList;
-        if (l == null)
+        var list = prop.GetValue(o) as System.Collections.IList;
+        if (list == null)
             return result;
 
-        string v = "";
+        string headerProperty = "";
         var fa = prop.GetCustomAttribute(typeof(DisplayFormatAttribute)) as DisplayFormatAttribute;
         if (fa != null && fa.DataFormatString != null)
         {
-            v = fa.DataFormatString;
+            headerProperty = fa.DataFormatString;
         }
 
-        if (string.IsNullOrEmpty(v))
+        if (string.IsNullOrEmpty(headerProperty))
             return result;
 
-        for (int i = 0; i < l.Count; i++)
+        for (int i = 0; i < list.Count; i++)
         {
-            var item = l[i];
+            var item = list[i];
             if (item != null)
             {
-                var p = item.GetType().GetProperty(v);
+                var p = item.GetType().GetProperty(headerProperty);
                 if (p != null)
                 {
                     if (p.CanRead)

@@ -187,10 +187,10 @@ namespace Braritro.Shared.Storages
 
         public void Dispose()
         {
-            foreach (var prop in freeSlots)
-                prop.Dispose();
-            foreach (var prop in idToSlot)
-                prop.Value.Dispose();
+            foreach (var slot in freeSlots)
+                slot.Dispose();
+            foreach (var pair in idToSlot)
+                pair.Value.Dispose();
 
             lastId.Dispose();
             locker.Dispose();
