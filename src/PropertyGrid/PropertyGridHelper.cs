@@ -157,127 +157,126 @@ public static class PropertyGridHelper
 
         var result = new TreeCollection<PropertyBase>();
         building ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
-        if (o != null && building.Add(o))
+        if (o == null || !building.Add(o))
+            return result;
+        try
         {
-            try
+            foreach (var prop in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
-                foreach (var prop in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                string name = prop.Name;
+                int order = 0;
+                var attr = prop.GetCustomAttribute(typeof(DisplayAttribute)) as DisplayAttribute;
+                if (attr != null)
                 {
-                    string name = prop.Name;
-                    int order = 0;
-                    var attr = prop.GetCustomAttribute(typeof(DisplayAttribute)) as DisplayAttribute;
-                    if (attr != null)
-                    {
-                        if (attr.Name != null)
-                            name = localizer.Convert(attr.Name);
+                    if (attr.Name != null)
+                        name = localizer.Convert(attr.Name);
 
-                        var displayOrder = attr.GetOrder();
-                        if (displayOrder != null)
-                            order = displayOrder.Value;
+                    var displayOrder = attr.GetOrder();
+                    if (displayOrder != null)
+                        order = displayOrder.Value;
+                }
+
+                var browsable = true;
+                var brsAttr = prop.GetCustomAttribute(typeof(BrowsableAttribute)) as BrowsableAttribute;
+                if (brsAttr != null)
+                {
+                    browsable = brsAttr.Browsable;
+                }
+
+                bool hasEditor = false;
+                if (prop.GetCustomAttribute(typeof(EditorAttribute)) is EditorAttribute)
+                    hasEditor = true;
+
+                if (prop.CanRead && prop.CanWrite && browsable && prop.GetIndexParameters().Length == 0)
+                {
+                    PropertyBase r = null;
+                    if (hasEditor)
+                    {
+                        r = new PropertyEditor(pg, name);
                     }
-
-                    var browsable = true;
-                    var brsAttr = prop.GetCustomAttribute(typeof(BrowsableAttribute)) as BrowsableAttribute;
-                    if (brsAttr != null)
+                    else if (prop.PropertyType == typeof(bool))
                     {
-                        browsable = brsAttr.Browsable;
+                        r = new PropertyBool(pg, name);
                     }
-
-                    bool hasEditor = false;
-                    if (prop.GetCustomAttribute(typeof(EditorAttribute)) is EditorAttribute)
-                        hasEditor = true;
-
-                    if (prop.CanRead && prop.CanWrite && browsable && prop.GetIndexParameters().Length == 0)
+                    else if (prop.PropertyType == typeof(int))
                     {
-                        PropertyBase r = null;
-                        if (hasEditor)
+                        r = new PropertyInt(pg, name);
+                    }
+                    else if (prop.PropertyType == typeof(DateTime))
+                    {
+                        r = new PropertyDate(pg, name, null);
+                    }
+                    else if (prop.PropertyType == typeof(TimeSpan))
+                    {
+                        r = new PropertyTime(pg, name, null);
+                    }
+                    else if (prop.PropertyType == typeof(double))
+                    {
+                        string format = "F5";
+                        var fa = prop.GetCustomAttribute(typeof(DisplayFormatAttribute)) as DisplayFormatAttribute;
+                        if (fa != null && !string.IsNullOrEmpty(fa.DataFormatString))
                         {
-                            r = new PropertyEditor(pg, name);
+                            format = fa.DataFormatString;
                         }
-                        else if (prop.PropertyType == typeof(bool))
+                        r = new PropertyDouble(pg, name, format);
+                    }
+                    else if (prop.PropertyType == typeof(string))
+                    {
+                        r = new PropertyString(pg, name);
+
+                    }
+                    else if (prop.PropertyType.IsEnum)
+                    {
+                        r = new PropertyEnum(pg, name, prop.PropertyType, localizer);
+                    }
+                    else if (typeof(System.Collections.IList).IsAssignableFrom(prop.PropertyType))
+                    {
+                        var g = string.IsNullOrEmpty(name) ? null : new PropertyGroup(pg, name);
+                        var lst = FromList(pg, localizer, prop, o);
+                        if (lst.Count > 0)
                         {
-                            r = new PropertyBool(pg, name);
-                        }
-                        else if (prop.PropertyType == typeof(int))
-                        {
-                            r = new PropertyInt(pg, name);
-                        }
-                        else if (prop.PropertyType == typeof(DateTime))
-                        {
-                            r = new PropertyDate(pg, name, null);
-                        }
-                        else if (prop.PropertyType == typeof(TimeSpan))
-                        {
-                            r = new PropertyTime(pg, name, null);
-                        }
-                        else if (prop.PropertyType == typeof(double))
-                        {
-                            string format = "F5";
-                            var fa = prop.GetCustomAttribute(typeof(DisplayFormatAttribute)) as DisplayFormatAttribute;
-                            if (fa != null && !string.IsNullOrEmpty(fa.DataFormatString))
+                            for (int i = 0; i < lst.Count; i++)
                             {
-                                format = fa.DataFormatString;
+                                if (g != null)
+                                {
+                                    g.Children.Add(lst[i]);
+                                }
+                                else
+                                {
+                                    result.Add(lst[i]);
+                                }
                             }
-                            r = new PropertyDouble(pg, name, format);
+                            r = g;
                         }
-                        else if (prop.PropertyType == typeof(string))
+                    }
+                    else
+                    {
+                        var g = new PropertyGroup(pg, name);
+                        var val = prop.GetValue(o);
+                        if (val != null)
                         {
-                            r = new PropertyString(pg, name);
-
-                        }
-                        else if (prop.PropertyType.IsEnum)
-                        {
-                            r = new PropertyEnum(pg, name, prop.PropertyType, localizer);
-                        }
-                        else if (typeof(System.Collections.IList).IsAssignableFrom(prop.PropertyType))
-                        {
-                            var g = string.IsNullOrEmpty(name) ? null : new PropertyGroup(pg, name);
-                            var lst = FromList(pg, localizer, prop, o);
+                            var lst = FromObject(pg, localizer, val);
                             if (lst.Count > 0)
                             {
                                 for (int i = 0; i < lst.Count; i++)
                                 {
-                                    if (g != null)
-                                    {
-                                        g.Children.Add(lst[i]);
-                                    }
-                                    else
-                                    {
-                                        result.Add(lst[i]);
-                                    }
+                                    g.Children.Add(lst[i]);
                                 }
                                 r = g;
                             }
                         }
-                        else
-                        {
-                            var g = new PropertyGroup(pg, name);
-                            var val = prop.GetValue(o);
-                            if (val != null)
-                            {
-                                var lst = FromObject(pg, localizer, val);
-                                if (lst.Count > 0)
-                                {
-                                    for (int i = 0; i < lst.Count; i++)
-                                    {
-                                        g.Children.Add(lst[i]);
-                                    }
-                                    r = g;
-                                }
-                            }
-                        }
-                        if (r != null)
-                        {
-                            r.Attach(prop, order, o);
-                            result.Add(r);
-                        }
+                    }
+                    if (r != null)
+                    {
+                        r.Attach(prop, order, o);
+                        result.Add(r);
                     }
                 }
             }
-            finally
-            {
-                building.Remove(o);
-            }
+        }
+        finally
+        {
+            building.Remove(o);
         }
 
         SortByOrder(result);
